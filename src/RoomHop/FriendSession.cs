@@ -5,6 +5,13 @@ using Steamworks;
 
 namespace RoomHop
 {
+    /// <summary>A Steam friend, as the last scan found them.</summary>
+    internal sealed class Friend
+    {
+        public ulong Id;
+        public string Name;
+    }
+
     /// <summary>One room that friends of yours are in, however few.</summary>
     internal sealed class FriendSession
     {

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace RoomHop
 {
-    internal enum NoteKind { Opened, Hopped, Left, Joined }
+    internal enum NoteKind { Opened, Hopped, Left, Joined, Room }
 
     // The in-game hop notes: who hopped, who opened a session, who left for
     // another one. Pure bookkeeping, so the patches and the test runner

@@ -3,6 +3,10 @@ using UnityEngine;
 
 namespace RoomHop
 {
+    // The values index HopWindow's SortNames and VoiceNames, in this order.
+    internal enum SortOrder { Nearest, MostPlayers, Name }
+    internal enum VoiceFilter { All, On, Off }
+
     /// <summary>
     /// Bind reads each value from the BepInEx config file, writing the default when the key is
     /// absent. Section and key names are what the file stores, so renaming one drops a saved value
