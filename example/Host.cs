@@ -44,6 +44,8 @@ namespace RoomHop.Example
             chainloader.AddComponent<Plugin>();
             SteamNetwork.PacketSent += (from, to, channel, data) =>
                 Out.WriteLine("[Steam] " + from + " -> " + to + " (channel " + channel + "): " + System.Text.Encoding.UTF8.GetString(data));
+            SteamNetwork.ChatSent += (lobby, from, data) =>
+                Out.WriteLine("[Steam] chat in " + lobby + " from " + from + ": " + System.Text.Encoding.UTF8.GetString(data));
             Engine.Frame(FrameSeconds);
         }
 
@@ -127,7 +129,7 @@ namespace RoomHop.Example
                     case "type": Engine.Type(Rest(1)); Frames(2); break;
                     case "key": Engine.Key(Enum.Parse<KeyCode>(words[1], true)); Frames(3); break;
                     case "show": foreach (var drawn in Engine.Record) Out.WriteLine("  " + drawn); break;
-                    case "cmd": Out.WriteLine(Command(words.Skip(1).ToArray())); Frames(1); break;
+                    case "cmd": Out.WriteLine(Command(words.Skip(1).ToArray())); break;
                     case "complete":
                         var args = words.Skip(2).ToList();
                         if (line.EndsWith(" ") || args.Count == 0) args.Add("");

@@ -29,6 +29,7 @@ namespace Steamworks
         public static ulong Me { get; set; }
         public static uint AppId { get; set; } = DefaultAppId;
         public static event Action<ulong, ulong, int, byte[]>? PacketSent;   // from, to, channel, data
+        public static event Action<ulong, ulong, byte[]>? ChatSent;   // lobby, from, data: every lobby chat message
 
         private const uint DefaultAppId = 2000000;
         internal static readonly List<Lobby> Lobbies = new List<Lobby>();  // in the order they were added
@@ -56,6 +57,7 @@ namespace Steamworks
             Me = 0;
             AppId = DefaultAppId;
             PacketSent = null;
+            ChatSent = null;
             Lobbies.Clear(); MadeUp.Clear(); _madeUpCount = 0;
             Names.Clear(); Friends.Clear(); ChatLog.Clear(); Packets.Clear();
             Listeners.Clear(); Queue.Clear(); _lastCall = 0;
@@ -131,6 +133,7 @@ namespace Steamworks
             var l = Find(lobby);
             if (l == null || !l.Members.Contains(from)) return false;
             ChatLog.Add((lobby, from, data));
+            ChatSent?.Invoke(lobby, from, data);
             if (l.Members.Contains(Me))
                 Post(new LobbyChatMsg_t
                 {

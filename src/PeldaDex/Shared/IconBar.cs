@@ -18,6 +18,7 @@ namespace PeldaDex.Shared
         private static readonly Color Highlight = new Color(1f, 0.8f, 0.3f, 1f);
 
         private static GameObject _host;
+        private static ClickBlocker _blocker;   // the icons' own, beside the windows' ones
         private static GUIStyle _tipStyle;
         private static readonly Dictionary<string, Entry> _icons = new Dictionary<string, Entry>();
 
@@ -38,6 +39,7 @@ namespace PeldaDex.Shared
             _host.hideFlags = HideFlags.HideAndDontSave;
             Object.DontDestroyOnLoad(_host);
             _host.AddComponent<IconBarHost>();
+            _blocker = new ClickBlocker("PeldaDex IconBar ClickBlocker");
         }
 
         /// <summary>
@@ -67,6 +69,10 @@ namespace PeldaDex.Shared
             // still counts. The lowest order sits at the right edge, the next to its left.
             var shown = _icons.Values.Where(i => Time.frameCount - i.Frame <= 2)
                 .OrderBy(i => i.Order).ThenBy(i => i.Id, System.StringComparer.Ordinal).ToList();
+            // The blocker covers the row while it is drawn, in screen pixels.
+            float scale = Screen.height / PanelStack.Height, row = shown.Count * (Size + Gap) - Gap;
+            _blocker.Update(shown.Count > 0, new Rect(Screen.width - (Margin + row) * scale,
+                Screen.height - (Margin + Size) * scale, row * scale, Size * scale));
             if (shown.Count == 0) return;
 
             var prev = PanelStack.Begin(out float width);
@@ -99,7 +105,12 @@ namespace PeldaDex.Shared
             finally { PanelStack.End(prev); }
         }
 
-        public static void HostDestroyed() { _host = null; }   // the next Patch makes another
+        public static void HostDestroyed()
+        {
+            // The next Patch makes another.
+            _host = null;
+            _blocker.Destroy();
+        }
 
         private static void DrawIcon(Rect r, Entry icon)
         {
