@@ -33,7 +33,7 @@ namespace RoomHop
                     : looking ? "~ Looking for sessions. Try rooms again in a moment."
                     : "No public sessions right now.";
 
-            var lines = new List<string> { sessions.Count + " sessions, nearest first" + (looking ? " (looking again)" : "") + ":" };
+            var lines = new List<string> { Sessions(sessions.Count) + ", nearest first" + (looking ? " (looking again)" : "") + ":" };
             foreach (var s in sessions)
                 lines.Add("  " + Shown(s.PlainName) + "   " + s.Members + "/" + s.Places + (s.Ask ? "   ask" : "")
                     + (s.Full ? "   full" : "") + (s.Id == window.ShellHere ? "   (you're here)" : ""));
@@ -49,7 +49,7 @@ namespace RoomHop
                 return looking ? "~ Looking for your friends. Try friends again in a moment."
                     : "None of your friends are in a session.";
 
-            var lines = new List<string> { sessions.Count + " sessions with friends in them:" };
+            var lines = new List<string> { Sessions(sessions.Count) + " with friends in them:" };
             foreach (var s in sessions)
                 lines.Add("  " + Shown(s.Info.PlainName) + "   " + s.Info.Members + "/" + s.Info.Places + "   with "
                     + string.Join(", ", s.Friends.Select(f => PlayerNames.WithoutTags(f.Name ?? "").Trim())));
@@ -116,6 +116,8 @@ namespace RoomHop
             return names.Where(n => n.Length > 0 && n.StartsWith(typed, StringComparison.OrdinalIgnoreCase))
                 .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToArray();
         }
+
+        private static string Sessions(int n) { return n == 1 ? "1 session" : n + " sessions"; }
 
         private static string Shown(string name) { return name.Length > 0 ? name : "(no name)"; }
 
