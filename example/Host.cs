@@ -92,10 +92,7 @@ namespace RoomHop.Example
                     case "members": SteamNetwork.SetMemberCount(Id(1), int.Parse(words[2])); break;
                     case "close": SteamNetwork.Close(Id(1)); break;
                     case "friend": SteamNetwork.AddFriend(Id(1), words[2], words.Length > 3 ? Id(3) : 0); break;
-                    case "move":
-                        if (Id(2) == 0) SteamNetwork.Leave(Id(1));
-                        else SteamNetwork.Join(Id(2), Id(1));
-                        break;
+                    case "move": SteamNetwork.Join(Id(2), Id(1)); break;
                     case "chat": SteamNetwork.SendChat(Id(1), Id(2), Rest(3)); Frames(2); break;
                     case "answer":
                         var host = MonoSingleton<LobbyRequestManager>.I.AskedHost;

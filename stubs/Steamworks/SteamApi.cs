@@ -37,7 +37,6 @@ namespace Steamworks
 
         // "" for a user whose name isn't known.
         public static string GetFriendPersonaName(CSteamID id) => SteamNetwork.Names.GetValueOrDefault(id.m_SteamID, "");
-        public static string GetPersonaName() => GetFriendPersonaName(new CSteamID(SteamNetwork.Me));
 
         public static bool GetFriendGamePlayed(CSteamID id, out FriendGameInfo_t info)
         {
@@ -61,23 +60,8 @@ namespace Steamworks
         public static int GetLobbyMemberLimit(CSteamID lobby) => Of(lobby)?.Limit ?? 0;
         public static CSteamID GetLobbyOwner(CSteamID lobby) => new CSteamID(Of(lobby)?.Owner ?? 0);
 
-        public static CSteamID GetLobbyMemberByIndex(CSteamID lobby, int i)
-        {
-            var l = Of(lobby);
-            return l != null && i >= 0 && i < l.Members.Count ? new CSteamID(l.Members[i]) : CSteamID.Nil;
-        }
-
         // Any existing lobby answers, asked about or not; "" for a missing key or lobby.
         public static string GetLobbyData(CSteamID lobby, string key) => Of(lobby)?.Data.GetValueOrDefault(key, "") ?? "";
-
-        // Only the lobby's owner may change its data.
-        public static bool SetLobbyData(CSteamID lobby, string key, string value)
-        {
-            var l = Of(lobby);
-            if (l == null || l.Owner != SteamNetwork.Me) return false;
-            l.Data[key] = value ?? "";
-            return true;
-        }
 
         // False for an id that can't be a lobby; otherwise a LobbyDataUpdate_t follows, with
         // m_bSuccess 0 when no such lobby exists.

@@ -27,11 +27,10 @@ namespace Steamworks
         private const ulong MadeUpBase = 76561199900000000; // SetMemberCount's made-up members count up from here
 
         public static ulong Me { get; set; }
-        public static uint AppId { get; set; } = DefaultAppId;
         public static event Action<ulong, ulong, int, byte[]>? PacketSent;   // from, to, channel, data
         public static event Action<ulong, ulong, byte[]>? ChatSent;   // lobby, from, data: every lobby chat message
 
-        private const uint DefaultAppId = 2000000;
+        internal const uint AppId = 2000000;   // this game's
         internal static readonly List<Lobby> Lobbies = new List<Lobby>();  // in the order they were added
         private static readonly HashSet<ulong> MadeUp = new HashSet<ulong>();
         private static ulong _madeUpCount;
@@ -55,7 +54,6 @@ namespace Steamworks
         public static void Reset()
         {
             Me = 0;
-            AppId = DefaultAppId;
             PacketSent = null;
             ChatSent = null;
             Lobbies.Clear(); MadeUp.Clear(); _madeUpCount = 0;
@@ -107,7 +105,7 @@ namespace Steamworks
             to?.Members.Add(user);
         }
 
-        public static void Leave(ulong user)
+        private static void Leave(ulong user)
         {
             var from = Lobbies.FirstOrDefault(l => l.Members.Contains(user));
             if (from == null) return;

@@ -15,7 +15,6 @@ namespace Steamworks
     public record struct AppId_t(uint m_AppId)
     {
         public uint m_AppId = m_AppId;
-        public override string ToString() => m_AppId.ToString(CultureInfo.InvariantCulture);
     }
 
     // A game id keeps its app id in the low 24 bits.

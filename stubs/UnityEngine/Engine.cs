@@ -12,8 +12,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float unscaledTime { get; internal set; }
-        public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
@@ -53,22 +51,16 @@ namespace UnityEngine
         static readonly Dictionary<(System.Type, string), MethodInfo> Methods = new();
         static readonly Regex Tags = new(@"</?[#A-Za-z][^<>]*>");
 
-        /// <summary>Messages that threw (each printed to the console, as Unity logs them).</summary>
-        public static int Errors;
-
         public static IReadOnlyList<Drawn> Record => _record;
 
         public static void Frame(float seconds = 0.1f)
         {
-            Time.deltaTime = seconds;
             Time.unscaledTime += seconds;
-            Time.time += seconds;
             Time.frameCount++;
             var events = _queued;
             _queued = new List<Event>();
             Input.Take(events);
 
-            foreach (var b in Live()) if (!b.started) { b.started = true; Send(b, "Start"); }
             foreach (var b in Live()) Send(b, "Update");
             foreach (var b in Live()) Send(b, "LateUpdate");
 
@@ -123,7 +115,7 @@ namespace UnityEngine
             foreach (var b in Behaviours.ToArray()) if (!b.destroyed) Send(b, "OnApplicationQuit");
         }
 
-        /// <summary>For tests: every object destroyed now; input, focus, GUI state, record, scene, Errors and control ids cleared. Time keeps going.</summary>
+        /// <summary>For tests: every object destroyed now; input, focus, GUI state, record, scene and control ids cleared. Time keeps going.</summary>
         public static void Reset()
         {
             foreach (var go in Objects.ToArray()) if (go.transform.parent == null) Destroy(go);
@@ -137,7 +129,7 @@ namespace UnityEngine
             GUI.Clear();
             _record = Array.Empty<Drawn>();
             SceneManagement.SceneManager.Active = 0;
-            Errors = Serial = 0;
+            Serial = 0;
         }
 
         static void Destroy(Object o)
@@ -209,11 +201,7 @@ namespace UnityEngine
             if (m == null) return;
             try { m.Invoke(b, BindingFlags.DoNotWrapExceptions, null, null, null); }
             catch (ExitGUIException) { }
-            catch (Exception e)
-            {
-                Errors++;
-                Console.Out.WriteLine(e);
-            }
+            catch (Exception e) { Console.Out.WriteLine(e); }
         }
 
         internal static string StripTags(string text) => Tags.Replace(text, "");

@@ -33,7 +33,7 @@ namespace UnityEngine
 
         // Classes, as in Unity: a copy gets states of its own, so `normal = { textColor = c }` changes the copy only.
         public GUIStyleState normal = new(), hover = new(), active = new(), focused = new();
-        public GUIStyleState onNormal = new(), onHover = new(), onActive = new(), onFocused = new();
+        public GUIStyleState onNormal = new(), onHover = new(), onActive = new();
         public RectOffset padding = new(), margin = new(), border = new();
         public int fontSize;   // 0: the default, 13
         public FontStyle fontStyle;
@@ -46,7 +46,7 @@ namespace UnityEngine
         public GUIStyle(GUIStyle other)
         {
             (normal, hover, active, focused) = (other.normal.Copy(), other.hover.Copy(), other.active.Copy(), other.focused.Copy());
-            (onNormal, onHover, onActive, onFocused) = (other.onNormal.Copy(), other.onHover.Copy(), other.onActive.Copy(), other.onFocused.Copy());
+            (onNormal, onHover, onActive) = (other.onNormal.Copy(), other.onHover.Copy(), other.onActive.Copy());
             (padding, margin, border) = (other.padding.Copy(), other.margin.Copy(), other.border.Copy());
             (fontSize, fontStyle, alignment, clipping, richText, wordWrap) =
                 (other.fontSize, other.fontStyle, other.alignment, other.clipping, other.richText, other.wordWrap);
@@ -77,7 +77,7 @@ namespace UnityEngine
                 normal = { textColor = light, background = back }, hover = { textColor = lit, background = back },
                 active = { textColor = lit, background = back }, focused = { textColor = lit, background = back },
                 onNormal = { textColor = lit, background = back }, onHover = { textColor = lit, background = back },
-                onActive = { textColor = lit, background = back }, onFocused = { textColor = lit, background = back },
+                onActive = { textColor = lit, background = back },
             };
             return new GUISkin
             {
@@ -204,7 +204,6 @@ namespace UnityEngine
         }
 
         public static void Label(Rect position, string text, GUIStyle style = null) => Draw("label", position, text);
-        public static void Box(Rect position, string text, GUIStyle style = null) => Draw("box", position, text);
         public static void Box(Rect position, GUIContent content, GUIStyle style = null) => Draw("box", position, content?.text);
         public static void DrawTexture(Rect position, Texture image) => Draw("texture", position, image ? image.name : "");
     }

@@ -30,11 +30,7 @@ namespace UnityEngine
         public char character { get; set; }
 
         /// <summary>In GUI space: the inverse of GUI.matrix applied to the screen position.</summary>
-        public Vector2 mousePosition
-        {
-            get => GUI.matrix.inverse.MultiplyPoint3x4(screen);
-            set => screen = GUI.matrix.MultiplyPoint3x4(value);
-        }
+        public Vector2 mousePosition => GUI.matrix.inverse.MultiplyPoint3x4(screen);
 
         public void Use() { type = EventType.Used; }
     }
@@ -51,7 +47,6 @@ namespace UnityEngine
         // A queued key is pressed and released within its frame.
         public static bool GetKeyDown(KeyCode key) => Keys.Contains(key);
         public static bool GetKeyUp(KeyCode key) => Keys.Contains(key);
-        public static bool GetKey(KeyCode key) => Keys.Contains(key);
         public static bool GetMouseButtonDown(int button) => Buttons.Contains(button);
 
         internal static void Take(List<Event> events)

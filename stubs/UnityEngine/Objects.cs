@@ -1,4 +1,4 @@
-// Stand-in for Unity's object model: Object (destroyed-equals-null), GameObject, Component, Transform, Behaviour, MonoBehaviour, textures, sprites, Debug and SceneManager.
+// Stand-in for Unity's object model: Object (destroyed-equals-null), GameObject, Component, Transform, Behaviour, MonoBehaviour, textures, sprites and SceneManager.
 
 using System;
 using System.Collections.Generic;
@@ -119,11 +119,10 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
     }
 
-    /// <summary>Its messages (Awake, Start, Update, LateUpdate, OnGUI, OnDestroy, OnApplicationQuit) are found by reflection.</summary>
+    /// <summary>Its messages (Awake, Update, LateUpdate, OnGUI, OnDestroy, OnApplicationQuit) are found by reflection.</summary>
     public class MonoBehaviour : Behaviour
     {
         internal int serial;
-        internal bool started;
     }
 
     public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
@@ -165,7 +164,6 @@ namespace UnityEngine
             if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = color;
         }
 
-        public Color GetPixel(int x, int y) => _pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void Apply() { }
     }
 
@@ -181,12 +179,6 @@ namespace UnityEngine
             => new() { texture = texture, rect = rect, pivot = pivot, border = border };
     }
 
-    public static class Debug
-    {
-        public static void Log(object message) => Console.Out.WriteLine(message);
-        public static void LogWarning(object message) => Console.Out.WriteLine(message);
-        public static void LogError(object message) => Console.Out.WriteLine(message);
-    }
 }
 
 namespace UnityEngine.SceneManagement
