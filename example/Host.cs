@@ -91,7 +91,10 @@ namespace RoomHop.Example
                     case "set": SteamNetwork.Find(Id(1)).Data[words[2]] = Rest(3); break;
                     case "members": SteamNetwork.SetMemberCount(Id(1), int.Parse(words[2])); break;
                     case "close": SteamNetwork.Close(Id(1)); break;
-                    case "friend": SteamNetwork.AddFriend(Id(1), words[2], words.Length > 3 ? Id(3) : 0); break;
+                    case "friend":
+                        var off = words.Length > 3 && words[3] == "off";
+                        SteamNetwork.AddFriend(Id(1), words[2], words.Length > 3 && !off ? Id(3) : 0, !off);
+                        break;
                     case "move": SteamNetwork.Join(Id(2), Id(1)); break;
                     case "chat": SteamNetwork.SendChat(Id(1), Id(2), Rest(3)); Frames(2); break;
                     case "answer":
@@ -172,7 +175,7 @@ namespace RoomHop.Example
 
         private const string Help =
             "The world: me <id> <name> | lobby <id> <owner> <members> <limit> <close|default|far|worldwide> <name...> |\n" +
-            "  set <lobby> <key> <value> | members <lobby> <n> | close <lobby> | friend <id> <name> [lobby] |\n" +
+            "  set <lobby> <key> <value> | members <lobby> <n> | close <lobby> | friend <id> <name> [lobby | off] |\n" +
             "  move <friend> <lobby> | chat <lobby> <from> <text...> | answer <ACCEPT | REJECT reason>\n" +
             "You: join <lobby> | host <name...> | gamecheck <lobby> | wait <seconds> | click <x> <y> | click <text> |\n" +
             "  rclick <x> <y> | scroll <x> <y> <dy> | type <text> | key <KeyCode> | show | cmd <line> | complete <line> | quit";

@@ -1122,7 +1122,7 @@ internal sealed class HopWindow : MonoBehaviour
         if (e.type == EventType.MouseDown && !panel.Contains(e.mousePosition)) GUIUtility.keyboardControl = 0;
     }
 
-    private static string Ago(float seconds)
+    internal static string Ago(float seconds)
     {
         // 4.9 s gives "just now", 59 s gives "59 s ago" and 125 s gives "2 min ago".
         if (seconds < 5) return "just now";

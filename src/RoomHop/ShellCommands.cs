@@ -27,13 +27,15 @@ namespace RoomHop
         {
             var window = HopWindow.Instance;
             if (window == null) return NotRunning;
+            if (!Game.InWorld) return NotInWorld;
             var sessions = window.ShellSessions(out bool looking, out float seconds);
             if (sessions.Count == 0)
                 return window.ShellSearchFailed ? "! Steam didn't answer. Try rooms again in a moment."
                     : looking ? "~ Looking for sessions. Try rooms again in a moment."
                     : "No public sessions right now.";
 
-            var lines = new List<string> { Sessions(sessions.Count) + ", nearest first" + (looking ? " (looking again)" : "") + ":" };
+            var lines = new List<string> { Sessions(sessions.Count) + ", nearest first, " + HopWindow.Ago(seconds)
+                + (looking ? " (looking again)" : "") + ":" };
             foreach (var s in sessions)
                 lines.Add("  " + Shown(s.PlainName) + "   " + s.Members + "/" + s.Places + (s.Ask ? "   ask" : "")
                     + (s.Full ? "   full" : "") + (s.Id == window.ShellHere ? "   (you're here)" : ""));
@@ -44,12 +46,13 @@ namespace RoomHop
         {
             var window = HopWindow.Instance;
             if (window == null) return NotRunning;
+            if (!Game.InWorld) return NotInWorld;
             var sessions = window.ShellFriendSessions(out bool looking);
             if (sessions.Count == 0)
                 return looking ? "~ Looking for your friends. Try friends again in a moment."
                     : "None of your friends are in a session.";
 
-            var lines = new List<string> { Sessions(sessions.Count) + " with friends in them:" };
+            var lines = new List<string> { Sessions(sessions.Count) + " with friends in them" + (looking ? " (looking again)" : "") + ":" };
             foreach (var s in sessions)
                 lines.Add("  " + Shown(s.Info.PlainName) + "   " + s.Info.Members + "/" + s.Info.Places + "   with "
                     + string.Join(", ", s.Friends.Select(f => PlayerNames.WithoutTags(f.Name ?? "").Trim())));
@@ -122,5 +125,6 @@ namespace RoomHop
         private static string Shown(string name) { return name.Length > 0 ? name : "(no name)"; }
 
         private const string NotRunning = "! Room Hop isn't running.";
+        private const string NotInWorld = "! Join a session first.";
     }
 }

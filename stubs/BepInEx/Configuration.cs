@@ -64,10 +64,13 @@ namespace BepInEx.Configuration
             var sb = new StringBuilder();
             sb.Append("## Settings file was created by plugin ").Append(_owner.Name).Append(" v").Append(_owner.Version).AppendLine();
             sb.Append("## Plugin GUID: ").Append(_owner.GUID).AppendLine();
-            foreach (var section in _entries.GroupBy(e => e.Section))
+            // Keys that the file holds and no entry has bound yet are kept, each in its own section.
+            var bound = new HashSet<(string, string)>(_entries.Select(e => (e.Section, e.Key)));
+            var kept = _read.Where(r => !bound.Contains(r.Key)).ToList();
+            foreach (var section in _entries.Select(e => e.Section).Concat(kept.Select(r => r.Key.Item1)).Distinct().ToList())
             {
-                sb.AppendLine().Append('[').Append(section.Key).Append(']').AppendLine();
-                foreach (var entry in section)
+                sb.AppendLine().Append('[').Append(section).Append(']').AppendLine();
+                foreach (var entry in _entries.Where(e => e.Section == section))
                 {
                     sb.AppendLine().Append("## ").Append(entry.Description.Description).AppendLine();
                     sb.Append("# Setting type: ").Append(entry.SettingType.Name).AppendLine();
@@ -77,6 +80,8 @@ namespace BepInEx.Configuration
                     sb.Append(entry.Key).Append(" = ").Append(entry.Text).AppendLine();
                     _read[(entry.Section, entry.Key)] = entry.Text;
                 }
+                foreach (var read in kept.Where(r => r.Key.Item1 == section))
+                    sb.AppendLine().Append(read.Key.Item2).Append(" = ").Append(read.Value).AppendLine();
             }
             var folder = Path.GetDirectoryName(_path);
             if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);

@@ -23,7 +23,7 @@ namespace Steamworks
         public static AppId_t GetAppID() => new AppId_t(SteamNetwork.AppId);
     }
 
-    // Every friend counts as immediate, and every friend plays this game.
+    // Every friend counts as immediate, and plays this game unless the host made them offline.
     public static class SteamFriends
     {
         private static List<ulong> Friends => SteamNetwork.Friends;
@@ -41,7 +41,7 @@ namespace Steamworks
         public static bool GetFriendGamePlayed(CSteamID id, out FriendGameInfo_t info)
         {
             info = default;
-            if (!HasFriend(id, EFriendFlags.k_EFriendFlagImmediate)) return false;
+            if (!HasFriend(id, EFriendFlags.k_EFriendFlagImmediate) || SteamNetwork.Offline.Contains(id.m_SteamID)) return false;
             info.m_gameID = new CGameID(SteamUtils.GetAppID());
             info.m_steamIDLobby = new CSteamID(SteamNetwork.LobbyOf(id.m_SteamID));
             return true;
@@ -71,7 +71,7 @@ namespace Steamworks
             if (!SteamNetwork.IsLobbyId(id)) return false;
             SteamNetwork.Post(new LobbyDataUpdate_t
             {
-                m_ulSteamIDLobby = id, m_ulSteamIDMember = id,
+                m_ulSteamIDLobby = id,
                 m_bSuccess = (byte)(SteamNetwork.Find(id) != null ? 1 : 0),
             });
             return true;

@@ -36,6 +36,7 @@ namespace Steamworks
         private static ulong _madeUpCount;
         internal static readonly Dictionary<ulong, string> Names = new Dictionary<ulong, string>();
         internal static readonly List<ulong> Friends = new List<ulong>();
+        internal static readonly HashSet<ulong> Offline = new HashSet<ulong>();   // friends not playing
         internal static readonly List<(ulong Lobby, ulong From, byte[] Data)> ChatLog = new List<(ulong, ulong, byte[])>(); // index = chat id
         internal static readonly Dictionary<int, Queue<(ulong From, byte[] Data)>> Packets = new Dictionary<int, Queue<(ulong, byte[])>>();
 
@@ -57,7 +58,7 @@ namespace Steamworks
             PacketSent = null;
             ChatSent = null;
             Lobbies.Clear(); MadeUp.Clear(); _madeUpCount = 0;
-            Names.Clear(); Friends.Clear(); ChatLog.Clear(); Packets.Clear();
+            Names.Clear(); Friends.Clear(); Offline.Clear(); ChatLog.Clear(); Packets.Clear();
             Listeners.Clear(); Queue.Clear(); _lastCall = 0;
             Filters.Clear(); MaxResults = -1; Band = ELobbyDistanceFilter.k_ELobbyDistanceFilterDefault;
             LastList = new List<ulong>();
@@ -116,9 +117,12 @@ namespace Steamworks
 
         public static ulong LobbyOf(ulong user) => Lobbies.FirstOrDefault(l => l.Members.Contains(user))?.Id ?? 0;
 
-        public static void AddFriend(ulong id, string name, ulong lobby)
+        // A friend who isn't playing is in no lobby.
+        public static void AddFriend(ulong id, string name, ulong lobby, bool playing)
         {
             if (!Friends.Contains(id)) Friends.Add(id);
+            if (playing) Offline.Remove(id);
+            else Offline.Add(id);
             SetName(id, name);
             Join(lobby, id);
         }
@@ -133,11 +137,7 @@ namespace Steamworks
             ChatLog.Add((lobby, from, data));
             ChatSent?.Invoke(lobby, from, data);
             if (l.Members.Contains(Me))
-                Post(new LobbyChatMsg_t
-                {
-                    m_ulSteamIDLobby = lobby, m_ulSteamIDUser = from,
-                    m_eChatEntryType = (byte)EChatEntryType.k_EChatEntryTypeChatMsg, m_iChatID = (uint)(ChatLog.Count - 1),
-                });
+                Post(new LobbyChatMsg_t { m_ulSteamIDLobby = lobby, m_iChatID = (uint)(ChatLog.Count - 1) });
             return true;
         }
 

@@ -35,11 +35,11 @@ namespace Steamworks
     // In order, nearest first: a band returns the lobbies at that distance or nearer.
     public enum ELobbyDistanceFilter { k_ELobbyDistanceFilterClose, k_ELobbyDistanceFilterDefault, k_ELobbyDistanceFilterFar, k_ELobbyDistanceFilterWorldwide }
     public enum EChatEntryType { k_EChatEntryTypeChatMsg = 1 }
-    public enum EP2PSend { k_EP2PSendUnreliable, k_EP2PSendReliable }
+    public enum EP2PSend { k_EP2PSendReliable }
 
-    public struct LobbyDataUpdate_t { public ulong m_ulSteamIDLobby, m_ulSteamIDMember; public byte m_bSuccess; }
+    public struct LobbyDataUpdate_t { public ulong m_ulSteamIDLobby; public byte m_bSuccess; }
     public struct LobbyMatchList_t { public uint m_nLobbiesMatching; }
-    public struct LobbyChatMsg_t { public ulong m_ulSteamIDLobby, m_ulSteamIDUser; public byte m_eChatEntryType; public uint m_iChatID; }
+    public struct LobbyChatMsg_t { public ulong m_ulSteamIDLobby; public uint m_iChatID; }
     public struct FriendGameInfo_t { public CGameID m_gameID; public CSteamID m_steamIDLobby; }
 
     // call is 0 for a callback (goes to every Callback<T> of its type), else the SteamAPICall_t it answers.

@@ -17,8 +17,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     /// <summary>One thing the last Repaint drew.</summary>
@@ -81,7 +81,7 @@ namespace UnityEngine
         }
 
         /// <summary>Screen pixels from the top-left. The mouse moves there and stays.</summary>
-        public static void Click(float x, float y, int button = 0)
+        public static void Click(float x, float y, int button)
         {
             MoveMouse(x, y);
             _queued.Add(At(EventType.MouseDown, button));

@@ -6,9 +6,9 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextClipping { Overflow, Clip }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter, MiddleRight }
+    public enum FontStyle { Bold }
+    public enum TextClipping { Clip }
 
     /// <summary>Thrown to end a GUI pass; the engine lets it end the OnGUI call quietly.</summary>
     public sealed class ExitGUIException : Exception { }
@@ -22,7 +22,7 @@ namespace UnityEngine
 
     public sealed class GUIStyleState
     {
-        public Color textColor = Color.black;
+        public Color textColor;
         public Texture2D background;
         internal GUIStyleState Copy() => (GUIStyleState)MemberwiseClone();
     }
@@ -69,23 +69,22 @@ namespace UnityEngine
 
         internal static GUISkin Default()
         {
-            Color light = new(0.9f, 0.9f, 0.9f), lit = Color.white;
-            var back = Texture2D.Filled(12, 12, new Color(0.1f, 0.1f, 0.1f, 0.7f), "box");
+            var back = Texture2D.Filled(12, 12, "box");
             GUIStyle Style(TextAnchor anchor, RectOffset padding) => new()
             {
                 alignment = anchor, padding = padding, border = new RectOffset(6, 6, 6, 6),
-                normal = { textColor = light, background = back }, hover = { textColor = lit, background = back },
-                active = { textColor = lit, background = back }, focused = { textColor = lit, background = back },
-                onNormal = { textColor = lit, background = back }, onHover = { textColor = lit, background = back },
-                onActive = { textColor = lit, background = back },
+                normal = { background = back }, hover = { background = back },
+                active = { background = back }, focused = { background = back },
+                onNormal = { background = back }, onHover = { background = back },
+                onActive = { background = back },
             };
             return new GUISkin
             {
                 name = "Stand-in skin",
                 box = Style(TextAnchor.UpperCenter, new RectOffset(4, 4, 4, 4)),
                 button = Style(TextAnchor.MiddleCenter, new RectOffset(6, 6, 3, 3)),
-                label = new GUIStyle { padding = new RectOffset(0, 0, 3, 3), wordWrap = true, normal = { textColor = light } },
-                toggle = new GUIStyle { padding = new RectOffset(15, 0, 3, 0), normal = { textColor = light } },
+                label = new GUIStyle { padding = new RectOffset(0, 0, 3, 3), wordWrap = true },
+                toggle = new GUIStyle { padding = new RectOffset(15, 0, 3, 0) },
                 textField = Style(TextAnchor.UpperLeft, new RectOffset(3, 3, 3, 3)),
             };
         }
@@ -165,7 +164,7 @@ namespace UnityEngine
             return false;
         }
 
-        public static bool Button(Rect position, string text, GUIStyle style = null) => Button(position, new GUIContent(text), style);
+        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
 
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
@@ -203,8 +202,8 @@ namespace UnityEngine
             return text;
         }
 
-        public static void Label(Rect position, string text, GUIStyle style = null) => Draw("label", position, text);
-        public static void Box(Rect position, GUIContent content, GUIStyle style = null) => Draw("box", position, content?.text);
+        public static void Label(Rect position, string text, GUIStyle style) => Draw("label", position, text);
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => Draw("box", position, content?.text);
         public static void DrawTexture(Rect position, Texture image) => Draw("texture", position, image ? image.name : "");
     }
 }

@@ -26,8 +26,7 @@ namespace UnityEngine
 
     public struct Vector4
     {
-        public float x, y, z, w;
-        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+        public Vector4(float x, float y, float z, float w) { }
     }
 
     public struct Rect
@@ -39,7 +38,7 @@ namespace UnityEngine
         public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
-        public Vector2 size { get => new(width, height); set { width = value.x; height = value.y; } }
+        public Vector2 size => new(width, height);
         public Vector2 center => new(x + width / 2, y + height / 2);
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
     }
@@ -56,26 +55,23 @@ namespace UnityEngine
 
     public struct Color
     {
-        public float r, g, b, a;
-        public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color(float r, float g, float b, float a) { }
         public static Color white => new(1, 1, 1, 1);
-        public static Color black => new(0, 0, 0, 1);
         public static Color clear => new(0, 0, 0, 0);
     }
 
     public struct Color32
     {
-        public byte r, g, b, a;
-        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+        public Color32(byte r, byte g, byte b, byte a) { }
+        public static implicit operator Color(Color32 c) => default;
     }
 
     // Only the affine part (rows 0-2) takes part; GUI matrices have no projection.
     public struct Matrix4x4
     {
-        public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
-        public static Matrix4x4 identity => new() { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
-        public static Matrix4x4 Scale(Vector3 v) => new() { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1 };
+        public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23;
+        public static Matrix4x4 identity => new() { m00 = 1, m11 = 1, m22 = 1 };
+        public static Matrix4x4 Scale(Vector3 v) => new() { m00 = v.x, m11 = v.y, m22 = v.z };
 
         public Vector3 MultiplyPoint3x4(Vector3 p) => new(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
@@ -96,7 +92,7 @@ namespace UnityEngine
                 {
                     m00 = c00 / det, m01 = c01 / det, m02 = c02 / det,
                     m10 = c10 / det, m11 = c11 / det, m12 = c12 / det,
-                    m20 = c20 / det, m21 = c21 / det, m22 = c22 / det, m33 = 1,
+                    m20 = c20 / det, m21 = c21 / det, m22 = c22 / det,
                 };
                 var t = r.MultiplyPoint3x4(new Vector3(m03, m13, m23));
                 (r.m03, r.m13, r.m23) = (-t.x, -t.y, -t.z);

@@ -11,14 +11,13 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61,
+        HideAndDontSave = 61,
     }
 
     public class Object
     {
         internal bool destroyed;
-        public virtual string name { get; set; } = "";
+        public string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
 
         static bool Alive(Object o) => o is not null && !o.destroyed;
@@ -28,7 +27,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is Object o ? this == o : other is null && destroyed;
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         /// <summary>Done at the end of the frame (Engine.Frame), as in Unity.</summary>
         public static void Destroy(Object obj)
@@ -96,7 +94,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public override string name { get => gameObject?.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
     }
 
@@ -104,7 +101,7 @@ namespace UnityEngine
     {
         internal readonly List<Transform> children = new();
         Transform _parent;
-        public Transform parent { get => _parent; set => SetParent(value); }
+        public Transform parent => _parent;
 
         public void SetParent(Transform parent, bool worldPositionStays = true)
         {
@@ -125,58 +122,41 @@ namespace UnityEngine
         internal int serial;
     }
 
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum SpriteMeshType { FullRect, Tight }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Clamp }
+    public enum SpriteMeshType { FullRect }
 
     public class Texture : Object
     {
         public int width { get; protected set; }
         public int height { get; protected set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
     }
 
     public sealed class Texture2D : Texture
     {
-        readonly Color[] _pixels;
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
             this.height = height;
-            _pixels = new Color[width * height];
         }
 
-        public static Texture2D whiteTexture { get; } = Filled(4, 4, Color.white, "white");
+        public static Texture2D whiteTexture { get; } = Filled(4, 4, "white");
 
-        internal static Texture2D Filled(int w, int h, Color c, string name)
-        {
-            var t = new Texture2D(w, h, TextureFormat.RGBA32, false) { name = name };
-            Array.Fill(t._pixels, c);
-            return t;
-        }
+        internal static Texture2D Filled(int w, int h, string name) => new(w, h, TextureFormat.RGBA32, false) { name = name };
 
-        // Row 0 is the bottom, as in Unity. Out-of-range writes are ignored, reads clamp.
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = color;
-        }
+        public void SetPixel(int x, int y, Color color) { }
 
         public void Apply() { }
     }
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public Vector4 border { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f,
-            uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default)
-            => new() { texture = texture, rect = rect, pivot = pivot, border = border };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit,
+            uint extrude, SpriteMeshType meshType, Vector4 border)
+            => new();
     }
 
 }

@@ -5,9 +5,9 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight, MidlineLeft, Midline, MidlineRight }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    public enum TextAlignmentOptions { Left, Center }
+    public enum TextWrappingModes { NoWrap }
+    public enum TextOverflowModes { Overflow, Ellipsis }
 
     public sealed class TMP_FontAsset : Object { }
 
@@ -18,7 +18,7 @@ namespace TMPro
         public float fontSize { get; set; } = 36;
         public TextAlignmentOptions alignment { get; set; }
         public bool richText { get; set; } = true;
-        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public TextWrappingModes textWrappingMode { get; set; }
         public TextOverflowModes overflowMode { get; set; }
 
         /// <summary>An estimate from the text without its tags: half the font size a character, 1.2 a line.</summary>

@@ -4,7 +4,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public sealed class Canvas : Behaviour
     {
@@ -77,8 +77,8 @@ namespace UnityEngine.UI
 {
     public sealed class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        public enum ScaleMode { ScaleWithScreenSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight }
 
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new(800, 600);
@@ -88,7 +88,6 @@ namespace UnityEngine.UI
         // Only MatchWidthOrHeight is worked out: the width and height ratios blended in log space.
         internal float Scale()
         {
-            if (uiScaleMode != ScaleMode.ScaleWithScreenSize) return 1;
             double w = Math.Log2(Screen.width / referenceResolution.x), h = Math.Log2(Screen.height / referenceResolution.y);
             return (float)Math.Pow(2, w + (h - w) * matchWidthOrHeight);
         }
@@ -98,13 +97,13 @@ namespace UnityEngine.UI
 
     public abstract class Graphic : MonoBehaviour
     {
-        public Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
+        public Color color { get; set; }
+        public bool raycastTarget { get; set; }
     }
 
     public sealed class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Sliced }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
     }

@@ -23,6 +23,12 @@ public class JobTests
         Assert.Contains(Engine.Record, d => d.Kind == "texture" && d.Rect.Contains(new Vector2(1896, 1056)));
         Assert.NotNull(UnityEngine.Object.FindAnyObjectByType<HopWindow>());
         Assert.Equal("Commands: follow, friends, hop, rooms", Host.Command(new string[0]));
+
+        File.WriteAllText(Path.Combine(Dir, "cylatec.ontogether.roomhop.cfg"),
+            Cfg.Replace("RefreshSeconds = 30", "RefreshSeconds = 3").Replace("NoteSeconds = 20", "NoteSeconds = 50"));
+        Boot(join: false, dir: Dir);
+        Boot(join: false, dir: Dir);
+        foreach (var kept in new[] { "WindowKey = F8", "RefreshSeconds = 10", "NoteSeconds = 50" }) Assert.Contains(kept, Cfg);
     }
 
     [Fact]
@@ -155,7 +161,7 @@ public class JobTests
     public void Job10_FriendsTabGroupsFriendsBySessionCountsThoseInMenusAndKeepsItsTicks()
     {
         Boot();
-        Run($"friend 76561198000000204 Kit {Owls}", "rclick 1896 1056", "wait 1");
+        Run($"friend 76561198000000204 Kit {Owls}", "friend 76561198000000205 Ash off", "rclick 1896 1056", "wait 1");
         Assert.Equal("Cozy Cabin|<size=13>Mira</size>|Night Owls|<size=13>Kit, Tobi</size>", Rows());
         Assert.True(Shows("2 sessions, and 1 friend in the game's menus"));
         Run("click Ask me to follow when someone I was with hops to another session",
@@ -213,7 +219,7 @@ public class JobTests
         Assert.StartsWith("~ Looking for sessions", Cmd("rooms"));
         Run("wait 1");
         var rooms = Cmd("rooms");
-        Assert.StartsWith("5 sessions, nearest first:", rooms);
+        Assert.StartsWith("5 sessions, nearest first, just now:", rooms);
         Assert.Contains("  Cozy Cabin   5/7   (you're here)", rooms);
         Assert.Contains("  Knock First   2/5   ask", rooms);
         Assert.Contains("  Packed House   7/7   full", rooms);

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text;
 using PeldaDex.Shared;
 using Steamworks;
 using UnityEngine;
@@ -19,7 +20,7 @@ public class RuleTests
         for (var i = 10; i < 70; i++) Run($"lobby 1097752410000001{i} 76561198000001{i}0 1 8 close Room {i}");
         Run($"join {Cozy}", "wait 1");
         var rooms = Cmd("rooms").Split('\n');
-        Assert.Equal("51 sessions, nearest first:", rooms[0]);
+        Assert.Equal("51 sessions, nearest first, just now:", rooms[0]);
         Assert.Equal("  Vee's Place   6/7", rooms[^1]);
     }
 
@@ -57,7 +58,6 @@ public class RuleTests
     }
 
     [Theory]
-    [InlineData("REJECT Banned", "You're banned from Knock First")]
     [InlineData("REJECT Closed", "Knock First's host said no")]
     [InlineData("REJECT Nope", "Knock First's host isn't there anymore")]
     public void ARejectTellsWhy(string answer, string said)
@@ -65,6 +65,20 @@ public class RuleTests
         Boot();
         Run($"cmd hop {Knock}", "wait 0.5", "cmd hop yes", $"answer {answer}");
         Assert.True(Shows(said));
+    }
+
+    [Fact]
+    public void AskingHearsOnlyTheAskedHostAndCancelWithdrawsTheGamesRequest()
+    {
+        Boot();
+        Run($"cmd hop {Knock}", "wait 0.5", "cmd hop yes");
+        SteamNetwork.SendPacket(Id(Mira), Id(Me), 1, Encoding.UTF8.GetBytes("ACCEPT"));
+        Run("wait 1");
+        Assert.Equal(Cozy, LobbyOfMe);
+        Assert.Equal(76561198000000104UL, MonoSingleton<LobbyRequestManager>.I.AskedHost);
+        Run("click Cancel");
+        Assert.Equal(0UL, MonoSingleton<LobbyRequestManager>.I.AskedHost);
+        Assert.True(Shows("Request cancelled"));
     }
 
     [Fact]
@@ -138,23 +152,93 @@ public class RuleTests
     }
 
     [Theory]
-    [InlineData("76561198000000101", "OTRH1 HOP " + Sunny, true)]
-    [InlineData(Me, "OTRH1 HOP " + Sunny, false)]
-    [InlineData("76561198000000101", "OTRH2 HOP " + Sunny, false)]
-    [InlineData("76561198000000101", "OTRH1 HOP sunny", false)]
-    public void OnlyOthersWellFormedHopNotesAreRead(string from, string text, bool noted)
+    [InlineData(Me, "OTRH1 HOP " + Sunny, "")]
+    [InlineData("76561198000000101", "OTRH2 HOP " + Sunny, "")]
+    [InlineData("76561198000000101", "OTRH1 HOP sunny", "")]
+    [InlineData("76561198000000101", "OTRH1 HOP " + Sunny, "[Follow]\nFollowNotes = false\n")]
+    public void NoNoteComesOfOurOwnHopNoteABadOneOrAnyWithFollowNotesOff(string from, string text, string cfg)
+    {
+        Boot(cfg: cfg);
+        Run("wait 1", $"chat {Cozy} {from} {text}", "wait 1"); // the channel is listened to within a second of joining
+        Assert.False(Shows("hopped to Sunny Farm"));
+    }
+
+    [Fact]
+    public void ANoteGoesOnceNoteSecondsHavePassed()
+    {
+        Boot(cfg: "[Follow]\nNoteSeconds = 5\n");
+        Run("wait 1", $"chat {Cozy} 76561198000000101 OTRH1 HOP {Sunny}", "wait 4");
+        Assert.True(Shows("Someone hopped to Sunny Farm"));
+        Run("wait 2");
+        Assert.False(Shows("Someone hopped to Sunny Farm"));
+    }
+
+    [Fact]
+    public void FollowTakesTheNewestNoteHopNoTakesTheQuestionAwayAndAFullSessionIsRefused()
     {
         Boot();
-        Run("wait 1", $"chat {Cozy} {from} {text}", "wait 1"); // the channel is listened to within a second of joining
-        Assert.Equal(noted, Shows("hopped to Sunny Farm"));
+        Run("wait 1", $"chat {Cozy} 76561198000000101 OTRH1 HOP {Packed}", $"chat {Cozy} {Mira} OTRH1 HOP {Sunny}", "wait 1");
+        Assert.StartsWith("Looking at Sunny Farm.", Cmd("follow"));
+        Run("wait 0.5");
+        Assert.True(Shows("Hop to Sunny Farm?"));
+        Assert.Equal("Staying here.", Cmd("hop no"));
+        Assert.False(Shows("Hop to Sunny Farm?"));
+        Assert.Equal("! That session is full right now.", Cmd("follow"));
+    }
+
+    [Fact]
+    public void ATypedHopYesAsAHostWithOthersWarnsFirstAndGoesOnTheSecond()
+    {
+        Boot(join: false);
+        Run($"lobby 109775241000000010 {Me} 3 8 close Home", "join 109775241000000010", $"cmd hop {Cozy}", "wait 0.5");
+        Assert.Equal("! You're the host: leaving ends your session for the 2 others here. hop yes again to go anyway.", Cmd("hop yes"));
+        Assert.Equal("Hopping to Cozy Cabin.", Cmd("hop yes"));
+        Run("wait 2");
+        Assert.Equal(Cozy, LobbyOfMe);
+    }
+
+    [Theory]
+    [InlineData("", "[Follow]\nTellOthers = false\n")]
+    [InlineData("set " + Sunny + " public f", "")]
+    [InlineData("lobby 109775241000000010 " + Me + " 1 8 close Home|join 109775241000000010", "")]
+    public void NoHopNoteGoesWithTellOthersOffToAPrivateSessionOrFromBeingAlone(string setup, string cfg)
+    {
+        Boot(cfg: cfg);
+        Run(setup.Split('|'));
+        Run($"cmd hop {Sunny}", "wait 0.5", "cmd hop yes", "wait 2");
+        Assert.Equal(Sunny, LobbyOfMe);
+        Assert.DoesNotContain("OTRH1 HOP", Log.ToString());
+    }
+
+    [Fact]
+    public void TypedRoomsAndFriendsNeedASessionTellTheListsAgeAndMarkAFriendsListStillFilling()
+    {
+        Boot(join: false);
+        Assert.Equal("! Join a session first.", Cmd("rooms"));
+        Assert.Equal("! Join a session first.", Cmd("friends"));
+        Run($"join {Cozy}");
+        Assert.Equal("1 session with friends in them (looking again):", Cmd("friends").Split('\n')[0]);
+        Cmd("rooms");
+        Run("wait 21");
+        Assert.Equal("5 sessions, nearest first, 20 s ago:", Cmd("rooms").Split('\n')[0]);
+    }
+
+    [Fact]
+    public void WhileThePanelsAreHiddenTheIconBarDrawsAndBlocksNothing()
+    {
+        Boot();
+        Assert.NotNull(UnityEngine.Object.FindAnyObjectByType<UnityEngine.UI.GraphicRaycaster>()); // the icons' blocker
+        PanelStack.Hidden = true;
+        Run("wait 0.1");
+        Assert.Null(UnityEngine.Object.FindAnyObjectByType<UnityEngine.UI.GraphicRaycaster>());
+        Assert.DoesNotContain(Engine.Record, d => d.Kind == "texture");
     }
 
     [Theory]
     [InlineData("Farm", "Looking at Farm.")]
     [InlineData("far", "! far could be Sunny Farm, Farm. Type more of the name, or its code.")]
     [InlineData("barn", "! No session called barn. rooms lists them.")]
-    [InlineData(Sunny, "Looking at Sunny Farm.")]
-    public void HopFindsASessionByExactNameThenPartOfOneOrByCode(string typed, string reply)
+    public void HopFindsASessionByExactNameThenPartOfOne(string typed, string reply)
     {
         Boot();
         Run("lobby 109775241000000008 76561198000000108 2 8 close Farm", "cmd rooms", "wait 1");

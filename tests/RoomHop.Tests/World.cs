@@ -35,6 +35,7 @@ internal static class World
         (typeof(Hopper), "<Stage>k__BackingField", HopStage.None), (typeof(Hopper), "<Target>k__BackingField", null),
         (typeof(Hopper), "_dataCallback", null), (typeof(Hopper), "_lobby", 0UL), (typeof(Hopper), "_joinWhenData", false),
         (typeof(LobbyData), "_callback", null), (typeof(SessionSearch), "_askedAt", -1000f), (typeof(Game), "_checkingSince", -1f),
+        (typeof(PanelStack), "<Hidden>k__BackingField", false),
     };
 
     /// <summary>Boots into a fresh config folder (or dir, to start again), with cfg / RoomHop.json written first.</summary>

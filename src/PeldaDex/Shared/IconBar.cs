@@ -64,10 +64,11 @@ namespace PeldaDex.Shared
         public static void HostGUI(GameObject host)
         {
             // A stray second host draws nothing, so the bar is never drawn twice.
-            if (host != _host || PanelStack.Hidden) return;
+            if (host != _host) return;
             // The host's OnGUI may run before or after a mod's, so a draw from the frame before
             // still counts. The lowest order sits at the right edge, the next to its left.
-            var shown = _icons.Values.Where(i => Time.frameCount - i.Frame <= 2)
+            // Nothing is drawn while the panels are hidden, so the blocker comes down too.
+            var shown = _icons.Values.Where(i => !PanelStack.Hidden && Time.frameCount - i.Frame <= 2)
                 .OrderBy(i => i.Order).ThenBy(i => i.Id, System.StringComparer.Ordinal).ToList();
             // The blocker covers the row while it is drawn, in screen pixels.
             float scale = Screen.height / PanelStack.Height, row = shown.Count * (Size + Gap) - Gap;
