@@ -73,10 +73,7 @@ namespace UnityEngine
             GUIStyle Style(TextAnchor anchor, RectOffset padding) => new()
             {
                 alignment = anchor, padding = padding, border = new RectOffset(6, 6, 6, 6),
-                normal = { background = back }, hover = { background = back },
-                active = { background = back }, focused = { background = back },
-                onNormal = { background = back }, onHover = { background = back },
-                onActive = { background = back },
+                normal = { background = back },
             };
             return new GUISkin
             {
