@@ -253,6 +253,7 @@ namespace RoomHop
                 {
                     case RejectReason.Banned: Stop("You're banned from " + name); break;
                     case RejectReason.Closed: Stop(name + "'s host said no"); break;
+                    case RejectReason.Full: Stop(name + " is full"); break;
                     default: Stop(name + "'s host isn't there anymore"); break;
                 }
             }

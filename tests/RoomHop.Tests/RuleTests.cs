@@ -59,7 +59,7 @@ public class RuleTests
 
     [Theory]
     [InlineData("REJECT Closed", "Knock First's host said no")]
-    [InlineData("REJECT Nope", "Knock First's host isn't there anymore")]
+    [InlineData("REJECT Nope", "Knock First is full")]
     public void ARejectTellsWhy(string answer, string said)
     {
         Boot();
