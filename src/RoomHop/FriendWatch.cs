@@ -107,20 +107,18 @@ namespace RoomHop
             float now = Time.unscaledTime;
             var groups = new Dictionary<ulong, FriendSession>();
             var lobbyOf = new Dictionary<ulong, ulong>();
-            var out_ = new List<string>();
+            var notInSession = new List<string>();
             int count = SteamFriends.GetFriendCount(EFriendFlags.k_EFriendFlagImmediate);
             for (int i = 0; i < count; i++)
             {
                 CSteamID id = SteamFriends.GetFriendByIndex(i, EFriendFlags.k_EFriendFlagImmediate);
-                FriendGameInfo_t info;
                 // Friends not playing this game are skipped.
-                if (!SteamFriends.GetFriendGamePlayed(id, out info) || !Game.IsThisGame(info.m_gameID)) continue;
+                if (!SteamFriends.GetFriendGamePlayed(id, out FriendGameInfo_t info) || !Game.IsThisGame(info.m_gameID)) continue;
                 string name = SteamFriends.GetFriendPersonaName(id) ?? "";
                 ulong lobby = info.m_steamIDLobby.m_SteamID;
-                if (lobby == 0) { out_.Add(name); continue; }   // the game, with no room to speak of
+                if (lobby == 0) { notInSession.Add(name); continue; }   // the game, with no room to speak of
 
-                FriendSession group;
-                if (!groups.TryGetValue(lobby, out group)) groups[lobby] = group = new FriendSession { Lobby = lobby };
+                if (!groups.TryGetValue(lobby, out var group)) groups[lobby] = group = new FriendSession { Lobby = lobby };
                 group.Friends.Add(new Friend { Id = id.m_SteamID, Name = name });
                 lobbyOf[id.m_SteamID] = lobby;
 
@@ -145,13 +143,12 @@ namespace RoomHop
             // Carries each room's last info into the new group for the same lobby.
             foreach (FriendSession g in _groups)
             {
-                FriendSession h;
-                if (groups.TryGetValue(g.Lobby, out h)) h.Info = g.Info;
+                if (groups.TryGetValue(g.Lobby, out var group)) group.Info = g.Info;
             }
             _groups = groups.Values.ToList();
             _lobbyOf = lobbyOf;
-            out_.Sort(StringComparer.OrdinalIgnoreCase);
-            NotInSession = out_;
+            notInSession.Sort(StringComparer.OrdinalIgnoreCase);
+            NotInSession = notInSession;
             HasScanned = true;
             ScannedAt = now;
             // Makes the next Sessions call rebuild from the new groups.

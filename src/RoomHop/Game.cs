@@ -47,10 +47,9 @@ namespace RoomHop
                 try
                 {
                     var mm = MonoSingleton<MultiplayerManager>.I;
-                    ulong lobby;
                     // LobbyCode holds the lobby id as decimal text. Unparsable text or 0 means no
                     // room.
-                    return mm != null && ulong.TryParse(mm.LobbyCode, out lobby) && lobby != 0
+                    return mm != null && ulong.TryParse(mm.LobbyCode, out ulong lobby) && lobby != 0
                         ? new CSteamID(lobby) : CSteamID.Nil;
                 }
                 catch (System.Exception) { return CSteamID.Nil; }
@@ -142,8 +141,7 @@ namespace RoomHop
             catch (System.Exception) { }
 
             // Not in a room they share — the name from their last one is still theirs.
-            string last;
-            if (NameTags.TryGetValue(id.m_SteamID, out last)) return last;
+            if (NameTags.TryGetValue(id.m_SteamID, out string last)) return last;
 
             // The raw Steam name, minus anything that would open an escape of its own.
             string raw = SteamFriends.GetFriendPersonaName(id);
