@@ -35,11 +35,11 @@ namespace RoomHop
                 _lineOwner = Info?.Owner ?? 0;
                 // Host first, then by name ignoring case. Plain keeps a name from opening tags in
                 // the line.
-                IEnumerable<string> first = Friends.OrderBy(f => f.Id == _lineOwner ? 0 : 1)
+                IEnumerable<string> names = Friends.OrderBy(f => f.Id == _lineOwner ? 0 : 1)
                     .ThenBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
                     .Select(f => PeldaDex.Shared.PlayerNames.Plain(f.Name)
                         + (f.Id == _lineOwner ? " (host)" : ""));
-                return _line = "<size=13>" + string.Join(", ", first) + "</size>";
+                return _line = "<size=13>" + string.Join(", ", names) + "</size>";
             }
         }
     }

@@ -138,21 +138,21 @@ namespace RoomHop
 
                 // Gives e.g. "   3/8", dimmed by the TextMeshPro alpha tag and then set back to
                 // full alpha.
-                string group = $"   <alpha=#A6>{info.Members}/{info.Places}<alpha=#FF>";
+                string players = $"   <alpha=#A6>{info.Members}/{info.Places}<alpha=#FF>";
                 switch (note.Kind)
                 {
                     case NoteKind.Hopped:
-                        note.Text = note.WhoName + " hopped to " + info.StyledName + group;
+                        note.Text = note.WhoName + " hopped to " + info.StyledName + players;
                         note.Button = "Follow";
                         break;
                     case NoteKind.Opened:
                         // Only the session's owner opened it; anyone else is just in it
                         note.Text = note.WhoName + " " + (info.Owner == note.Who ? "opened" : "is in") + " "
-                                    + info.StyledName + group;
+                                    + info.StyledName + players;
                         note.Button = info.Ask ? "Ask" : "Join";
                         break;
                     default:
-                        note.Text = "There's room in " + info.StyledName + group;
+                        note.Text = "There's room in " + info.StyledName + players;
                         note.Button = info.Ask ? "Ask" : "Join";
                         break;
                 }

@@ -65,13 +65,13 @@ namespace PeldaDex.Shared
         public static Hashtable Table()
         {
             // The first caller creates the shared table; every later caller gets that same one.
-            var depot = AppDomain.CurrentDomain.GetData(CommandsKey) as Hashtable;
-            if (depot == null)
+            var table = AppDomain.CurrentDomain.GetData(CommandsKey) as Hashtable;
+            if (table == null)
             {
-                depot = new Hashtable();
-                AppDomain.CurrentDomain.SetData(CommandsKey, depot);
+                table = new Hashtable();
+                AppDomain.CurrentDomain.SetData(CommandsKey, table);
             }
-            return depot;
+            return table;
         }
     }
 }
