@@ -422,7 +422,7 @@ internal sealed class HopWindow : MonoBehaviour
         var now = Time.unscaledTime;
         // A repeat from the same player within 10 s is dropped without updating the time. The 10 s
         // are counted from the last note actually made, not from the last message.
-        if (_lastHopFrom.TryGetValue(who.m_SteamID, out var last) && now - last < 10f) return; // the same hop, said again
+        if (_lastHopFrom.TryGetValue(who.m_SteamID, out var last) && now - last < HopMessageGap) return; // the same hop, said again
         _lastHopFrom[who.m_SteamID] = now;
 
         // Decides whether the note is marked as coming from a friend; only immediate Steam friends
@@ -546,7 +546,7 @@ internal sealed class HopWindow : MonoBehaviour
         var panel = PanelStack.Place(PanelId, 85, new Vector2(Width, height));
         // Panel coordinates are in units of a 1080-high screen. The click blocker needs real
         // pixels, so at 1440 high each unit is 1.333 pixels.
-        var scale = Screen.height / 1080f;
+        var scale = Screen.height / PanelStack.Height;
         _screenRect = new Rect(panel.x * scale, panel.y * scale, panel.width * scale, panel.height * scale);
         _drawnFrame = Time.frameCount;
         HandleKeys();
@@ -856,8 +856,7 @@ internal sealed class HopWindow : MonoBehaviour
         }
         GUI.color = old;
 
-        var buttonHeight = RowHeight;
-        HopButton(new Rect(r.xMax - JoinWidth, r.y + (r.height - buttonHeight) / 2, JoinWidth, buttonHeight), s);
+        HopButton(new Rect(r.xMax - JoinWidth, r.y + (r.height - RowHeight) / 2, JoinWidth, RowHeight), s);
     }
 
     private void HopButton(Rect button, SessionInfo s)
@@ -940,7 +939,7 @@ internal sealed class HopWindow : MonoBehaviour
         // For example, two notes make 10+30+4+30+10 = 84 high.
         var height = Pad + notes.Count * NoteHeight + (notes.Count - 1) * Gap + Pad;
         var panel = PanelStack.Place(NotesPanelId, 84, new Vector2(NotesWidth, height));
-        var scale = Screen.height / 1080f;
+        var scale = Screen.height / PanelStack.Height;
         _notesScreenRect = new Rect(panel.x * scale, panel.y * scale, panel.width * scale, panel.height * scale);
         _notesDrawnFrame = Time.frameCount;
         _notesCanvas.Back(panel);
@@ -1390,7 +1389,7 @@ internal sealed class HopWindow : MonoBehaviour
             Status("Took " + PlayerNames.Plain(HostLabel(old)) + " off your favourite hosts");
             _undoFavourite = old;
         }
-        else if (added == null) Status("You can keep up to 40 favourite hosts");
+        else if (added == null) Status($"You can keep up to {Saved.MaxFavourites} favourite hosts");
         else Status("Saved the host of " + Game.StyledName(sessionName) + ": see the Saved tab");
         _saved.Save();
     }
