@@ -41,11 +41,11 @@ internal sealed class HopWindow : MonoBehaviour
     private static readonly Color BarOff = new Color32(120, 120, 130, 160);
     private static readonly Color[] TagColours =
     [
-        new Color32(74, 143, 217, 255),   // PvP: blue
-        new Color32(154, 114, 214, 255),  // PvE: purple
-        new Color32(96, 172, 85, 255),    // Building: green
-        new Color32(222, 130, 60, 255),   // Racing: orange
-        new Color32(222, 120, 168, 255),  // Roleplay: pink
+        new Color32(74, 143, 217, 255),   // focus: blue
+        new Color32(154, 114, 214, 255),  // mature: purple
+        new Color32(96, 172, 85, 255),    // chill: green
+        new Color32(222, 130, 60, 255),   // break: orange
+        new Color32(222, 120, 168, 255),  // modded: pink
     ];
     private static readonly string[] MicPixels =
     [
@@ -111,7 +111,7 @@ internal sealed class HopWindow : MonoBehaviour
     private readonly HopNotes _notes = new();
     private readonly Saved _saved = new();
     private readonly List<Waiting> _waiting = new();
-    private readonly Dictionary<ulong, float> _lastHopFrom = new(); // throttle per friend's "I'm trying out"
+    private readonly Dictionary<ulong, float> _lastHopFrom = new(); // when each player's last hop note was made
     private string _searchText = "";
     private string _codeText = "";
     private readonly bool[] _tagFilter = new bool[Game.TagKeys.Length];
